@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using SPIStdBaseLib;
-using SPILicenseLib;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Threading;
