@@ -35,7 +35,7 @@ namespace SPIDBLib
         public void SaveConnectionInfo(string SqlCePath, string SqlCePassword, string JetPath, string SQLServerName, string SQLDBName)
         {
             m_JetPath = JetPath;
-            m_SQLServer = SQLServerName.Length > 0;
+            m_SQLServer = !string.IsNullOrEmpty(SQLServerName);
             if (m_SQLServer)
             {
                 m_DBConnString = "Data Source=" + SQLServerName + ";Initial Catalog=" + SQLDBName + ";Integrated Security=SSPI";
@@ -67,12 +67,12 @@ namespace SPIDBLib
             return Environment.TickCount64;   // Milliseconds since the machine started.
         }
 
-        public static string DisplayableConnectionString(string ConnectionString)
+        private static string DisplayableConnectionString(string ConnectionString)
         {
             return Regex.Replace(ConnectionString, @"(Password|Pwd)\s*=[^;]*", "$1=*****", RegexOptions.IgnoreCase);
         }
 
-        public string DisplayDataException(SqlException Err, ref string MessageText, ref int NativeErrNo)
+        private string DisplayDataException(SqlException Err, ref string MessageText, ref int NativeErrNo)
         {
             var Text = new StringBuilder();
             foreach (SqlError E in Err.Errors)
@@ -87,7 +87,7 @@ namespace SPIDBLib
             return Text.ToString();
         }
 
-        public string DisplayDataException(OleDbException Err, ref string MessageText, ref int NativeErrNo)
+        private string DisplayDataException(OleDbException Err, ref string MessageText, ref int NativeErrNo)
         {
             var Text = new StringBuilder();
             foreach (OleDbError E in Err.Errors)

@@ -71,12 +71,14 @@ namespace SPIDBLib.Tests
             Db.StmtCacheAdd("CREATE TABLE Names (Id int, Name nvarchar(50))");
             Db.StmtCacheAdd(Db.FormatSQLCommands("INSERT INTO Names VALUES (<1>, '<2>')", new[] { "1", "O'Brien" }));
             Db.StmtCacheAdd("INSERT INTO Names VALUES (2, 'Smith');");
+            Db.StmtCacheAdd("INSERT INTO Names VALUES (3, 'Jones')");
+            Db.StmtCacheAdd("<DELETE *> FROM Names WHERE Id = 3");   // Formatted when it runs.
             Assert.Equal(0L, Query("SELECT count(*) FROM sqlite_master WHERE name = 'Names'"));
             Db.StmtCacheFlush();
             Assert.Equal("O'Brien|Smith", Query("SELECT group_concat(Name, '|') FROM (SELECT Name FROM Names ORDER BY Id)"));
 
-            Db.StmtCacheAdd("INSERT INTO Names VALUES (3, '" + new string('x', 16000) + "')");   // Past 16,000 characters: runs at once.
-            Assert.Equal(16000L, Query("SELECT length(Name) FROM Names WHERE Id = 3"));
+            Db.StmtCacheAdd("INSERT INTO Names VALUES (4, '" + new string('x', 16000) + "')");   // Past 16,000 characters: runs at once.
+            Assert.Equal(16000L, Query("SELECT length(Name) FROM Names WHERE Id = 4"));
         }
 
         [Fact]

@@ -270,7 +270,7 @@ namespace SqlServerStandIn
                     }
                 }
             }
-            Done(W, DoneToken, 0x11, Rows.Count);   // More follows; the count is set.
+            Done(W, DoneToken, 0x11, Rows.Count, 0xC1);   // More follows; the count is set; it was a SELECT.
         }
 
         private static void Error(BinaryWriter W, int Number, string Message)
@@ -289,11 +289,11 @@ namespace SqlServerStandIn
             Done(W, 0xFD, 2, 0);   // Final, with the error flag.
         }
 
-        private static void Done(BinaryWriter W, byte DoneToken, ushort Status, long Count)
+        private static void Done(BinaryWriter W, byte DoneToken, ushort Status, long Count, ushort CurCmd = 0)
         {
             W.Write(DoneToken);
             W.Write(Status);
-            W.Write((ushort)0);
+            W.Write(CurCmd);
             W.Write(Count);
         }
 
