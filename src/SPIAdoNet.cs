@@ -164,7 +164,7 @@ namespace SPIDBLib
                             }
                             // Add this parm here instead of modifying the general SQL string in every library that uses this lib.
                             // 20 or 30 sec has be identified as a problem when still using the old Gemini DSL modem.  Jan 24 2018.
-                            if (!(ConnectionString.ToLower().Contains("connecttimeout") || ConnectionString.ToLower().Contains("connection timeout")))
+                            if (!(ConnectionString.ToLower().Contains("connecttimeout") || ConnectionString.ToLower().Contains("connect timeout") || ConnectionString.ToLower().Contains("connection timeout")))
                             {
                                 if (!ConnectionString.EndsWith(";"))
                                     ConnectionString += ";";
