@@ -35,9 +35,8 @@ namespace SPIDBLib
                         {
                             Directory.CreateDirectory(Path);
                         }
-                        catch (Exception ex)
+                        catch (Exception Err)
                         {
-                            var Err = ex;
                             SPICommonSource.SPI_AssertErrAttach(Err);
                         }
                     }
@@ -63,16 +62,14 @@ namespace SPIDBLib
         {
             get
             {
-                var IsSQLServer = m_SQLServer;
-                return IsSQLServer;
+                return m_SQLServer;
             }
         }
         public bool IsSqlServer2005
         {
             get
             {
-                var Result = m_SqlVersionNum >= 9;
-                return Result;
+                return m_SqlVersionNum >= 9;
             }
         }
         [IndexerName("MaxTextLength")]
@@ -80,7 +77,7 @@ namespace SPIDBLib
         {
             get
             {
-                var Result = default(string);
+                string Result;
                 if (m_SqlVersionNum >= 9)
                 {
                     if (AsIndex)
@@ -188,9 +185,8 @@ namespace SPIDBLib
                             break;  // Success.
                         }
 
-                        catch (SqlException ex)
+                        catch (SqlException Err)
                         {
-                            var Err = ex;
                             string MessageText = "";
                             int NativeErrNo = 0;
                             string ErrMsg = DisplayDataException(Err, ref MessageText, ref NativeErrNo);
@@ -254,13 +250,11 @@ namespace SPIDBLib
                             this.OleDBConnection.Open();
                             DBOpened = true;
                             m_SqlVersionNum = 0;
-                            break;
+                            break;  // Success.
                         }
-                          // Success.
 
-                        catch (OleDbException ex)
+                        catch (OleDbException Err)
                         {
-                            var Err = ex;
                             string MessageText = "";
                             int NativeErrNo = 0;
                             string ErrMsg = DisplayDataException(Err, ref MessageText, ref NativeErrNo);
@@ -313,9 +307,8 @@ namespace SPIDBLib
                 this.m_ConnectionThreadId = Thread.CurrentThread.ManagedThreadId;
                 this.m_ConnectionThreadName = Thread.CurrentThread.Name;
             }
-            catch (System.Transactions.TransactionManagerCommunicationException ex)
+            catch (System.Transactions.TransactionManagerCommunicationException Err)
             {
-                var Err = ex;
                 SPICommonSource.cSPI.SPI_ErrAttach(1010, "Probably a DB Open/Close within a transaction. ", false, -1, false, SPIBase.EventSeverity.Error, 0, Err);
                 this.DBOpenFails += 1;
                 if (this.SQLDBConnection != null)
@@ -333,9 +326,8 @@ namespace SPIDBLib
                 if (RaiseError)
                     throw;
             }
-            catch (SPIException ex)
+            catch (SPIException Err)
             {
-                var Err = ex;
                 SPICommonSource.SPI_AssertErrAttach(Err);
                 this.DBOpenFails += 1;
                 if (this.SQLDBConnection != null)
@@ -355,9 +347,8 @@ namespace SPIDBLib
                 if (RaiseError)
                     throw;
             }
-            catch (SqlException ex)
+            catch (SqlException Err)
             {
-                var Err = ex;
                 string MessageText = "";
                 int NativeErrNo = 0;
                 string ErrMsg = DisplayDataException(Err, ref MessageText, ref NativeErrNo);
@@ -380,9 +371,8 @@ namespace SPIDBLib
                 if (RaiseError)
                     throw;
             }
-            catch (OleDbException ex)
+            catch (OleDbException Err)
             {
-                var Err = ex;
                 SPICommonSource.SPI_AssertErrAttach(Err);
                 string MessageText = "";
                 int NativeErrNo = 0;
@@ -406,9 +396,8 @@ namespace SPIDBLib
                 if (RaiseError)
                     throw;
             }
-            catch (Exception ex)
+            catch (Exception Err)
             {
-                var Err = ex;
                 SPICommonSource.cSPI.SPI_ErrAttach(1010, "", false, -1, false, 0, 0, Err);
                 this.DBOpenFails += 1;
                 if (this.SQLDBConnection != null)
@@ -437,7 +426,6 @@ namespace SPIDBLib
 
         public string FormatSQLCommands(string SQL, string[] Params = null, bool ForStoredProcedure = false, object[] ObjParams = null)
         {
-            string Result;
             int I;
             string SQLCommand = SQL;
             if (m_SQLServer)
@@ -492,7 +480,7 @@ namespace SPIDBLib
                 UB = Information.UBound(ObjParams, 1);
                 for (I = 0; I <= UB; I++)
                 {
-                    QuotedStr = SPICommonSource.cSPI.SPI_StringFromObj(RuntimeHelpers.GetObjectValue(ObjParams[I]));
+                    QuotedStr = SPICommonSource.cSPI.SPI_StringFromObj(ObjParams[I]);
                     ParamNo += 1;
                     if (ForStoredProcedure)
                     {
@@ -507,20 +495,17 @@ namespace SPIDBLib
                 }
             }
 
-            Result = SQLCommand;
-            return Result;
+            return SQLCommand;
         }
 
         public string SqlLike(string InputStr)
         {
             InputStr = Strings.Replace(InputStr, "*", "%");
-            string Result = Strings.Replace(InputStr, "?", "_");
-            return Result;
+            return Strings.Replace(InputStr, "?", "_");
         }
 
         public string SqlRemoveLikeCharacters(string InputStr)
         {
-            string Result;
             int I;
             var OutputStr = new StringBuilder(256);
             {
@@ -535,8 +520,7 @@ namespace SPIDBLib
                 }
             }
 
-            Result = OutputStr.ToString();
-            return Result;
+            return OutputStr.ToString();
         }
 
         public string SQLDateTime(DateTime OrigDateAndTime, bool ForParam = false)
@@ -569,7 +553,7 @@ namespace SPIDBLib
         private DateTime SPI_UseDBDateZero(object DateObj)
         {
             DateTime Result;
-            if (Information.IsDBNull(RuntimeHelpers.GetObjectValue(DateObj)))
+            if (Information.IsDBNull(DateObj))
                 Result = SPIBase.DBDateZero;
             else
                 Result = SPI_UseDBDateZero(Conversions.ToDate(DateObj));
@@ -617,7 +601,7 @@ namespace SPIDBLib
                     string StmtStr = m_StmtCache.ToString();  // Needed because Remove() requires passing by value version.
                     m_StmtCache.Remove(0, m_StmtCache.Length);
                     object LastInsertedID = null;
-                    ExecuteCmd((StmtStr), CommandType.Text, 600, (object[])null, (string[])null, ref LastInsertedID, false);
+                    ExecuteCmd(StmtStr, CommandType.Text, 600, null, null, ref LastInsertedID, false);
                 }
             }
 
