@@ -54,7 +54,7 @@ namespace SPIDBLib
         {
             get
             {
-                return Strings.Len(m_JetPath) > 0 & m_SQLServer == false;
+                return Strings.Len(m_JetPath) > 0 && m_SQLServer == false;
             }
         }
 
@@ -452,7 +452,7 @@ namespace SPIDBLib
             }
             var ParamNo = 0;
             string QuotedStr;
-            if (object.ReferenceEquals(Params, null) == false)
+            if (Params != null)
             {
                 int UB;
                 UB = Information.UBound(Params, 1);
@@ -474,7 +474,7 @@ namespace SPIDBLib
                 }
 
             }
-            else if (object.ReferenceEquals(ObjParams, null) == false)
+            else if (ObjParams != null)
             {
                 int UB;
                 UB = Information.UBound(ObjParams, 1);
@@ -513,7 +513,7 @@ namespace SPIDBLib
                 for (I = 1; I <= InputLen; I++)
                 {
                     var C = SPIBase.Mid(InputStr, I, 1);
-                    if (Operators.CompareString(C, @"[", false) == 0 || Operators.CompareString(C, @"_", false) == 0 || Operators.CompareString(C, @"%", false) == 0)
+                    if (C == "[" || C == "_" || C == "%")
                         OutputStr.Append("[" + SPIBase.Mid(InputStr, I, 1) + "]");
                     else
                         OutputStr.Append(SPIBase.Mid(InputStr, I, 1));
@@ -570,7 +570,7 @@ namespace SPIDBLib
                 pt = SPICommonSource.cSPI.SPIEnter("SPIAdoNet.StmtCacheAdd");
 
                 m_StmtCache.Append(SQL);
-                if (Operators.CompareString(SPIBase.Right(SQL, 1), ";", false) != 0)
+                if (SPIBase.Right(SQL, 1) != ";")
                     m_StmtCache.Append(";");
                 if (m_StmtCache.Length > 16000 || m_SQLServer == false)
                     StmtCacheFlush();
