@@ -6,7 +6,7 @@ using Xunit;
 
 namespace SPIDBLib.Tests
 {
-    // The jobs that need no database server.
+    // What SPIAdoNet does without a database server.
     public class SPIAdoNetTests
     {
         private const string JetPath = "/data/shop.mdb";

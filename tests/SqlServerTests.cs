@@ -11,7 +11,7 @@ using Xunit;
 
 namespace SPIDBLib.Tests
 {
-    // The SQL Server jobs, each against its own SQL Server stand-in (stubs/SqlServerStandIn) and SQLite file.
+    // SPIAdoNet on SQL Server, each test against its own SQL Server stand-in (stubs/SqlServerStandIn) and SQLite file.
     public class SqlServerTests
     {
         private readonly string DBFile = Path.GetTempFileName();
