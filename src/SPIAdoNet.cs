@@ -465,7 +465,7 @@ namespace SPIDBLib
                         SQLCommand = Strings.Replace(SQLCommand, "'<" + Conversions.ToString(ParamNo) + ">'", QuotedStr);
                         SQLCommand = Strings.Replace(SQLCommand, "#<" + Conversions.ToString(ParamNo) + ">#", QuotedStr);
                     }
-                    // unless it is a stored procedure invocation, repeat the double quote (') characters to make a numeral for SQL Server string or Jet, from variable value.
+                    // unless it is a stored procedure invocation, double the quote (') characters to make a SQL Server or Jet string literal from the variable value.
                     else
                     {
                         QuotedStr = Strings.Replace(QuotedStr, @"'", @"''"); 
